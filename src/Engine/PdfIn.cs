@@ -6,9 +6,23 @@ namespace Calvefen.Engine;
 /// <summary>Opens PDFs with PDFsharp, using the password book's password for the file.</summary>
 public static class PdfIn
 {
-    /// <summary>Opens a file to change and save it.</summary>
-    public static PdfDocument Modify(string file, PasswordBook? passwords = null) =>
-        Open(file, PdfDocumentOpenMode.Modify, passwords ?? PasswordBook.Session);
+    /// <summary>
+    /// Opens a file to change and save it. PDFsharp changes an encrypted file only with its owner password;
+    /// with the user password (or none, for restrictions only) the pages and info go into a new document.
+    /// </summary>
+    public static PdfDocument Modify(string file, PasswordBook? passwords = null)
+    {
+        passwords ??= PasswordBook.Session;
+        try { return Open(file, PdfDocumentOpenMode.Modify, passwords); }
+        catch (PdfPasswordException)
+        {
+            using var src = Import(file, passwords, false);
+            var doc = new PdfDocument();
+            foreach (var page in src.Pages) doc.AddPage(page);
+            (doc.Info.Title, doc.Info.Author, doc.Info.Subject, doc.Info.Keywords) = (src.Info.Title, src.Info.Author, src.Info.Subject, src.Info.Keywords);
+            return doc;
+        }
+    }
 
     /// <summary>Opens a file to copy its pages; with sessionFallback, a book without the file's password lends the session's.</summary>
     public static PdfDocument Import(string file, PasswordBook? passwords = null, bool sessionFallback = true) =>
@@ -20,17 +34,13 @@ public static class PdfIn
         bool asked = false;
         try
         {
-            // The provider is only called for an encrypted file whose user password is not empty.
+            // The provider is asked again while a password is refused; aborting makes Open return null.
             return PdfReader.Open(file, mode, args =>
             {
                 if (asked || pw == null) args.Abort = true;
                 else args.Password = pw;
                 asked = true;
-            });
-        }
-        catch (PdfReaderException ex) when (asked || ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
-        {
-            throw new PdfPasswordException(file, pw != null);
+            }) ?? throw new PdfPasswordException(file, pw != null);
         }
         catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException and not PdfPasswordException)
         {

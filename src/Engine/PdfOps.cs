@@ -240,11 +240,12 @@ public static class PdfOps
         OutputPath.Save(doc, output, null);
     }
 
-    /// <summary>Title, author, subject and keywords.</summary>
-    public static string[] ReadInfo(string file)
+    /// <summary>Title, author, subject and keywords, and the first page's size in points.</summary>
+    public static (string[] Info, double Width, double Height) ReadInfo(string file)
     {
         using var doc = PdfIn.Import(file);
-        return [doc.Info.Title, doc.Info.Author, doc.Info.Subject, doc.Info.Keywords];
+        var i = doc.Info;
+        return ([i.Title, i.Author, i.Subject, i.Keywords], doc.Pages[0].Width.Point, doc.Pages[0].Height.Point);
     }
 
     public static void WriteInfo(string file, string output, IReadOnlyList<string> info)

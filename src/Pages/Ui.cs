@@ -1,3 +1,4 @@
+using Calvefen.Services;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace Calvefen.Pages;
@@ -149,5 +150,26 @@ public sealed class SettingsView : ScrollView
                 Ui.Choice(L.Languages.Select(c => (c, L.T("LANG_" + c))), L.Code, c => { if (c != L.Code) setLanguage(c); })
             }
         };
+    }
+}
+
+/// <summary>The Pro sheet: why it opened, the three offers bought through the Store, and what Pro lifts.</summary>
+public sealed class ProSheet : Overlay
+{
+    public void Open(ProRequest request)
+    {
+        var status = Ui.Text(ProManager.IsPro ? L.T("PRO_STATE_ACTIVE_SHORT") : "", 14, Theme.Accent);
+        Button Offer(string key, string storeId) => Ui.Button(L.T(key), async () =>
+        {
+            var (ok, message) = await ProManager.PurchaseAsync(storeId);
+            status.Text = message;
+            if (!ok) return;
+            Close();
+            request.Resume?.Invoke();
+        }, key, true);
+        Show(Ui.Text(L.T("PRO_TITLE"), 22, Theme.Text, FontAttributes.Bold), Ui.Text(request.Reason ?? L.T("PRO_PITCH"), 15, Theme.Text),
+            Ui.Text(L.F("PRO_LIFTS", Limits.FreeMergeFiles, Limits.FreeImages, Limits.FreeExportPages, Limits.FreeExportDpi, Limits.FreeOcrPages, Limits.FreeSavedSignatures), 13, Theme.TextDim),
+            Offer("PRO_MONTH", ProAddOn.StoreId), Offer("PRO_YEAR", ProYearlyAddOn.StoreId), Offer("PRO_LIFE", LifetimeAddOn.StoreId),
+            status, Ui.Button(L.T("CLOSE"), Close, "ProClose"));
     }
 }

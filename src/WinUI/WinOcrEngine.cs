@@ -10,7 +10,7 @@ public sealed class WinOcrEngine : IOcrEngine
     IReadOnlyList<string>? _languages;
 
     /// <summary>The installed language packs, as `tesseract --list-langs` prints them (osd left out).</summary>
-    public IReadOnlyList<string> Languages => _languages ??= Tesseract("--list-langs", default).Result
+    public IReadOnlyList<string> Languages => _languages ??= Task.Run(() => Tesseract("--list-langs", default)).Result
         .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Skip(1).Where(l => l != "osd").ToList();
 

@@ -8,7 +8,8 @@ public sealed class WinTextRasterizer : ITextRasterizer
 {
     public Bitmap32 Render(string text, double sizePx, uint argb, bool bold)
     {
-        using var face = SKTypeface.FromFamilyName("DejaVu Sans", bold ? SKFontStyle.Bold : SKFontStyle.Normal);
+        // The font comes from its file, found as PDFsharp finds it (Skia has no font lookup here).
+        using var face = SKTypeface.FromData(SKData.CreateCopy(new FontLibrary().GetFont(bold ? "Sans Bold" : "Sans")));
         using var font = new SKFont(face, (float)sizePx);
         using var paint = new SKPaint { Color = new SKColor(argb), IsAntialias = true };
         float width = font.MeasureText(text);

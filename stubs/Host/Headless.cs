@@ -24,7 +24,7 @@ public sealed class HeadlessDispatcher : IDispatcher
 
     /// <summary>How long since an action last ran.</summary>
     public TimeSpan Idle => _clock.Elapsed - _lastWork;
-    public void Touch() => _lastWork = _clock.Elapsed;
+    public bool Touch() { _lastWork = _clock.Elapsed; return false; }
 
     public Thread Thread { get; } = Thread.CurrentThread;
     public bool IsDispatchRequired => Thread.CurrentThread != Thread;
@@ -131,6 +131,7 @@ public sealed class HeadlessApp
     public readonly Window Window;
     public readonly WindowsPlatformBridge Bridge;
     public TextWriter Out = Console.Out;
+    readonly int _busy = Busy();
     Size _size = new(1280, 800);
 
     public HeadlessApp()
@@ -166,11 +167,18 @@ public sealed class HeadlessApp
         page.Arrange(new Rect(Point.Zero, _size));
     }
 
-    /// <summary>Runs the dispatcher until it has been idle for a moment (at most max seconds).</summary>
+    /// <summary>Runs the dispatcher until it and the thread pool have been idle for a moment (at most max seconds).</summary>
     public void Pump(double max = 20)
     {
         Dispatcher.Touch();
-        Dispatcher.RunUntil(() => Dispatcher.Idle > TimeSpan.FromMilliseconds(400), TimeSpan.FromSeconds(max));
+        Dispatcher.RunUntil(() => Busy() > _busy ? Dispatcher.Touch() : Dispatcher.Idle > TimeSpan.FromMilliseconds(400), TimeSpan.FromSeconds(max));
+    }
+
+    static int Busy()
+    {
+        ThreadPool.GetAvailableThreads(out var free, out _);
+        ThreadPool.GetMaxThreads(out var max, out _);
+        return max - free;
     }
 
     public void Run(string line)
