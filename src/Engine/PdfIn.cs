@@ -25,8 +25,11 @@ public static class PdfIn
     }
 
     /// <summary>Opens a file to copy its pages; with sessionFallback, a book without the file's password lends the session's.</summary>
-    public static PdfDocument Import(string file, PasswordBook? passwords = null, bool sessionFallback = true) =>
-        Open(file, PdfDocumentOpenMode.Import, sessionFallback && passwords?.Get(file) == null ? PasswordBook.Session : passwords ?? PasswordBook.Session);
+    public static PdfDocument Import(string file, PasswordBook? passwords = null, bool sessionFallback = true)
+    {
+        var book = passwords ?? PasswordBook.Session;
+        return Open(file, PdfDocumentOpenMode.Import, sessionFallback && book.Get(file) == null ? PasswordBook.Session : book);
+    }
 
     static PdfDocument Open(string file, PdfDocumentOpenMode mode, PasswordBook book)
     {

@@ -24,7 +24,7 @@ public sealed class HeadlessDispatcher : IDispatcher
 
     /// <summary>How long since an action last ran.</summary>
     public TimeSpan Idle => _clock.Elapsed - _lastWork;
-    public bool Touch() { _lastWork = _clock.Elapsed; return false; }
+    public void Touch() => _lastWork = _clock.Elapsed;
 
     public Thread Thread { get; } = Thread.CurrentThread;
     public bool IsDispatchRequired => Thread.CurrentThread != Thread;
@@ -171,7 +171,11 @@ public sealed class HeadlessApp
     public void Pump(double max = 20)
     {
         Dispatcher.Touch();
-        Dispatcher.RunUntil(() => Busy() > _busy ? Dispatcher.Touch() : Dispatcher.Idle > TimeSpan.FromMilliseconds(400), TimeSpan.FromSeconds(max));
+        Dispatcher.RunUntil(() =>
+        {
+            if (Busy() > _busy) Dispatcher.Touch();
+            return Dispatcher.Idle > TimeSpan.FromMilliseconds(400);
+        }, TimeSpan.FromSeconds(max));
     }
 
     static int Busy()
