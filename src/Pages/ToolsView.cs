@@ -126,8 +126,7 @@ public sealed class ToolPage : ScrollView
         if (!_panel.Info.Multi) { _files.Clear(); fit = fit.Take(1).ToList(); }
         foreach (var p in fit)
             if ((_panel.Info.Images ? 1 : await CountPagesAsync(_host, p)) is var pages and > 0) _files.Add(new FileEntry(p, pages));
-        if (_files.Count == 0) return;
-        if (_folderPath == null) _folder.Text = _folderPath = Path.GetDirectoryName(_files[0].Path);
+        if (_folderPath == null && _files.Count > 0) _folder.Text = _folderPath = Path.GetDirectoryName(_files[0].Path);
         FilesChanged();
     }
 
