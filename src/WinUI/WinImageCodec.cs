@@ -12,7 +12,8 @@ public sealed class WinImageCodec : IImageCodec
         using var codec = SKCodec.Create(new MemoryStream(data)) ?? throw new InvalidDataException("Not an image this codec reads.");
         var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
         using var raw = SKBitmap.Decode(codec, info);
-        using var shown = applyOrientation ? Orient(raw, codec.EncodedOrigin) : raw.Copy();
+        if (!applyOrientation || codec.EncodedOrigin == SKEncodedOrigin.TopLeft) return new Bitmap32(raw.Width, raw.Height, raw.Bytes);
+        using var shown = Orient(raw, codec.EncodedOrigin);
         return new Bitmap32(shown.Width, shown.Height, shown.Bytes);
     }
 
@@ -52,7 +53,6 @@ public sealed class WinImageCodec : IImageCodec
     /// <summary>Turns and mirrors the pixels as the stored EXIF orientation says.</summary>
     static SKBitmap Orient(SKBitmap src, SKEncodedOrigin origin)
     {
-        if (origin == SKEncodedOrigin.TopLeft) return src.Copy();
         bool swap = origin >= SKEncodedOrigin.LeftTop;
         var dst = new SKBitmap(new SKImageInfo(swap ? src.Height : src.Width, swap ? src.Width : src.Height, src.ColorType, src.AlphaType));
         float w = dst.Width, h = dst.Height;

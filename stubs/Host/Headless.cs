@@ -231,9 +231,8 @@ public sealed class HeadlessApp
     public List<string> Screen()
     {
         var lines = new List<string>();
-        void Walk(Element e)
+        foreach (var e in Visible(Page))
         {
-            if (e is VisualElement { IsVisible: false }) return;
             var (text, id) = e switch
             {
                 Label l => (l.Text, l.AutomationId),
@@ -245,22 +244,22 @@ public sealed class HeadlessApp
             // Icon-font glyphs (private use area) are left out.
             text = text == null || text.All(c => c >= '\uE000' && c <= '\uF8FF') ? null : text;
             if (text != null || (id != null && e is Button)) lines.Add(id == null ? text! : $"{text} #{id}".Trim());
-            foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child);
         }
-        Walk(Page);
         return lines;
+    }
+
+    /// <summary>The element and its descendants, in tree order, leaving out what is hidden.</summary>
+    static IEnumerable<Element> Visible(Element e)
+    {
+        if (e is VisualElement { IsVisible: false }) yield break;
+        yield return e;
+        foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>())
+            foreach (var d in Visible(child)) yield return d;
     }
 
     T? Find<T>(string name, Func<T, bool> match) where T : VisualElement
     {
-        T? found = null;
-        void Walk(Element e)
-        {
-            if (found != null || e is VisualElement { IsVisible: false }) return;
-            if (e is T t && match(t)) { found = t; return; }
-            foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child);
-        }
-        Walk(Page);
+        var found = Visible(Page).OfType<T>().FirstOrDefault(match);
         if (found == null) Out.WriteLine($"not on screen: {name}");
         return found;
     }
