@@ -101,7 +101,7 @@ public static class TextIndex
             try { t = ContentOrderTextExtractor.GetText(page, false); }
             catch { t = string.Join(" ", page.GetWords().Select(w => w.Text)); }
             // Pages are separated by one blank line, and nothing is written before the first.
-            if (i > 0) sb.Append("\r\n\r\n");
+            if (sb.Length > 0) sb.Append("\r\n\r\n");
             // Line endings are first collapsed to \n and then expanded, so every line ends in
             // exactly one CRLF. This avoids doubled \r characters.
             sb.Append(string.IsNullOrWhiteSpace(t) ? noTextNote : t.Replace("\r\n", "\n").Replace("\n", "\r\n").TrimEnd());
