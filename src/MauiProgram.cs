@@ -16,7 +16,7 @@ public static class MauiProgram
 		// The bridge is assigned before ConfigureHandlers and before Build, so handlers and the
 		// app see it from the first page.
 		PlatformBridge.Current = new WindowsPlatformBridge();
-		Calvefen.WinUI.WindowsPlatformBridge.ConfigureHandlers();
+		WindowsPlatformBridge.ConfigureHandlers();
 		// Engine services are set before Build so no page can reach the engine without a renderer,
 		// codec, rasterizer or OCR.
 		EnginePlatform.Renderer = new WinPdfRenderer();

@@ -1,5 +1,3 @@
-using Calvefen.Engine;
-
 namespace Calvefen.Engine;
 
 /// <summary>

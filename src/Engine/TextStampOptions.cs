@@ -1,11 +1,3 @@
-using System.IO.Compression;
-using Calvefen.Engine;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.Content;
-using PdfSharp.Pdf.Content.Objects;
-using PdfSharp.Pdf.Filters;
-using PdfSharp.Pdf.IO;
-
 namespace Calvefen.Engine;
 
 /// <summary>
