@@ -24,11 +24,10 @@ public sealed class Bitmap32
     /// </summary>
     public bool HasAlpha()
     {
-        var pixels = Pixels;
         // Index 3 is the first alpha byte; stepping by 4 visits only alpha bytes.
-        for (var i = 3; i < pixels.Length; i += 4)
+        for (var i = 3; i < Pixels.Length; i += 4)
         {
-            if (pixels[i] != 255)
+            if (Pixels[i] != 255)
             {
                 return true;
             }

@@ -44,49 +44,49 @@ public static class Resampler
                 var xStop = xStart + xScale;
                 // Colour sums are weighted by coverage times alpha, so transparent pixels add no
                 // colour to edges.
-                double rgb0 = 0, rgb1 = 0, rgb2 = 0, rgb3 = 0, k = 0;
+                double sumB = 0, sumG = 0, sumR = 0, sumA = 0, area = 0;
                 for (var sy = (int)yStart; sy < Math.Min(s.Height, (int)Math.Ceiling(yStop)); sy++)
                 {
                     // Overlap of this source row with the footprint; for a scale of 2.5, output
                     // pixel 1 spans 2.5 to 5.0, giving 0.5, 1, 1.
-                    var yy = Math.Min(yStop, sy + 1) - Math.Max(yStart, sy);
-                    if (yy <= 0)
+                    var yOverlap = Math.Min(yStop, sy + 1) - Math.Max(yStart, sy);
+                    if (yOverlap <= 0)
                     {
                         continue;
                     }
                     var row = sy * s.Width;
                     for (var sx = (int)xStart; sx < Math.Min(s.Width, (int)Math.Ceiling(xStop)); sx++)
                     {
-                        var xx = Math.Min(xStop, sx + 1) - Math.Max(xStart, sx);
-                        if (xx <= 0)
+                        var xOverlap = Math.Min(xStop, sx + 1) - Math.Max(xStart, sx);
+                        if (xOverlap <= 0)
                         {
                             continue;
                         }
-                        var f = xx * yy;
+                        var f = xOverlap * yOverlap;
                         var idx = (row + sx) * 4;
                         var a = src[idx + 3] * f;
-                        rgb0 += src[idx] * a;
-                        rgb1 += src[idx + 1] * a;
-                        rgb2 += src[idx + 2] * a;
-                        rgb3 += a;
-                        k += f;
+                        sumB += src[idx] * a;
+                        sumG += src[idx + 1] * a;
+                        sumR += src[idx + 2] * a;
+                        sumA += a;
+                        area += f;
                     }
                 }
                 var di = (y * w + x) * 4;
                 // Fully transparent areas keep zero colour, since dividing by zero alpha has no
                 // meaning.
-                if (rgb3 > 0)
+                if (sumA > 0)
                 {
-                    dst[di] = (byte)Math.Round(rgb0 / rgb3);
-                    dst[di + 1] = (byte)Math.Round(rgb1 / rgb3);
-                    dst[di + 2] = (byte)Math.Round(rgb2 / rgb3);
+                    dst[di] = (byte)Math.Round(sumB / sumA);
+                    dst[di + 1] = (byte)Math.Round(sumG / sumA);
+                    dst[di + 2] = (byte)Math.Round(sumR / sumA);
                     // Alpha is the coverage-weighted mean, e.g. half the area at 255 and half at 0
                     // gives 128.
-                    dst[di + 3] = (byte)Math.Round(rgb3 / k);
+                    dst[di + 3] = (byte)Math.Round(sumA / area);
                 }
                 else
                 {
-                    dst[di + 3] = k > 0 ? (byte)Math.Round(rgb3 / k) : (byte)0;
+                    dst[di + 3] = area > 0 ? (byte)Math.Round(sumA / area) : (byte)0;
                 }
             }
         });

@@ -81,11 +81,11 @@ public static class Security
                 fs.Position = offset;
                 // Near the end only the tail is read; on files under 4 KiB both passes read the
                 // whole file from offset 0.
-                var tail = new byte[(int)Math.Min(4096, len - offset)];
-                int n = fs.Read(tail, 0, tail.Length);
+                var chunk = new byte[(int)Math.Min(4096, len - offset)];
+                int n = fs.Read(chunk, 0, chunk.Length);
                 // Latin-1 maps each byte to one char, so arbitrary binary data never breaks the
                 // ordinal search.
-                if (System.Text.Encoding.Latin1.GetString(tail, 0, n).Contains("/Encrypt", StringComparison.Ordinal)) return true;
+                if (System.Text.Encoding.Latin1.GetString(chunk, 0, n).Contains("/Encrypt", StringComparison.Ordinal)) return true;
             }
             return false;
         }
@@ -97,8 +97,8 @@ public static class Security
     /// </summary>
     private static string RandomPassword()
     {
-        Span<byte> bag = stackalloc byte[24];
-        System.Security.Cryptography.RandomNumberGenerator.Fill(bag);
-        return Convert.ToBase64String(bag);
+        Span<byte> bytes = stackalloc byte[24];
+        System.Security.Cryptography.RandomNumberGenerator.Fill(bytes);
+        return Convert.ToBase64String(bytes);
     }
 }
